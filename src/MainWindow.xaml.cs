@@ -167,8 +167,8 @@ namespace ExamDesktopApp
         private async void InitializeWebView()
         {
             var options = new CoreWebView2EnvironmentOptions("--disable-gpu");
-            await CoreWebView2Environment.CreateAsync(null, null, options);
-            await webView.EnsureCoreWebView2Async();
+            var environment = await CoreWebView2Environment.CreateAsync(null, null, options);
+            await webView.EnsureCoreWebView2Async(environment);
 
             webView.CoreWebView2.NavigationStarting += OnNavigationStarting;
             webView.CoreWebView2.NavigationCompleted += OnNavigationCompleted;
