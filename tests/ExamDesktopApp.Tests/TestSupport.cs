@@ -10,8 +10,6 @@ namespace ExamDesktopApp.Tests
     // Helpers shared by the tests: free localhost ports, bounded waits and the stubs/ folder on PATH.
     internal static class TestSupport
     {
-        private static readonly object PathLock = new object();
-
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -40,12 +38,9 @@ namespace ExamDesktopApp.Tests
             while (!File.Exists(Path.Combine(dir.FullName, "stubs", "cmd.exe")))
                 dir = dir.Parent ?? throw new DirectoryNotFoundException("stubs/ not found above " + AppContext.BaseDirectory);
             string stubs = Path.Combine(dir.FullName, "stubs");
-            lock (PathLock)
-            {
-                string path = Environment.GetEnvironmentVariable("PATH") ?? "";
-                if (!path.StartsWith(stubs + Path.PathSeparator))
-                    Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
-            }
+            string path = Environment.GetEnvironmentVariable("PATH") ?? "";
+            if (!path.StartsWith(stubs + Path.PathSeparator))
+                Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
         }
     }
 }
