@@ -95,11 +95,11 @@ namespace ExamDesktopApp
         private async void UpdateServerStatuses()
         {
             var examServerUri = new Uri(examServerIP);
-            var heartBeatServerUri = new Uri(heartBeatServerUrl);
+            var heartBeatServerUri = string.IsNullOrEmpty(heartBeatServerUrl) ? null : new Uri(heartBeatServerUrl);
 
             // Set the server address for exam and monitor
             txtExamServerIP.Text = $"Exam Server: {examServerUri.Host}";
-            txtMonitorServerIP.Text = $"Monitor Server: {heartBeatServerUri.Host}";
+            txtMonitorServerIP.Text = $"Monitor Server: {heartBeatServerUri?.Host}";
 
             // Update the enabled manager display
             txtEnableManager.Text = GetEnabledManagers();
@@ -205,7 +205,7 @@ namespace ExamDesktopApp
         private void CoreWebView2_NewWindowRequested(object sender, CoreWebView2NewWindowRequestedEventArgs e)
         {
             // Redirect new window requests to the existing WebView instance
-            e.NewWindow = webView.CoreWebView2;
+            webView.CoreWebView2.Navigate(e.Uri);
             e.Handled = true; // Indicate that the event was handled
         }
 
@@ -242,7 +242,7 @@ namespace ExamDesktopApp
         {
             e.Cancel = true; // Cancel the default close behavior
             base.OnClosing(e); // Call the base method to handle default cancel behavior
-            EndExam(); // Perform any cleanup tasks
+            if (!e.Cancel) EndExam(); // Perform any cleanup tasks
         }
 
         private async void CoreWebView2_WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
@@ -439,8 +439,8 @@ namespace ExamDesktopApp
 
         private async void TxtMonitorServerIP_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            var monitorServerUri = new Uri(heartBeatServerUrl);
-            bool isMonitorServerAvailable = await CheckServerStatus(monitorServerUri.Host);
+            var monitorServerUri = string.IsNullOrEmpty(heartBeatServerUrl) ? null : new Uri(heartBeatServerUrl);
+            bool isMonitorServerAvailable = monitorServerUri != null && await CheckServerStatus(monitorServerUri.Host);
 
             // Update the indicator for Monitor Server
             UpdateServerStatus(MonitorServerStatus, isMonitorServerAvailable);

@@ -204,7 +204,7 @@ namespace ExamDesktopApp
                     // Check if the route to the exam server exists
                     if (!CheckRouteExists(routeOutput, _examServerIp, config.GatewayAddress))
                     {
-                        RunCommandSilently($"route add {_examServerIp} mask {config.SubnetMask} {config.GatewayAddress}");
+                        RunCommandSilently($"route add {_examServerIp} mask 255.255.255.255 {config.GatewayAddress}");
                         Console.WriteLine($"Route to exam server {_examServerIp} not found. Adding it using gateway {config.GatewayAddress}...");
                     }
                 }
@@ -236,8 +236,9 @@ namespace ExamDesktopApp
         // Method to stop the route monitoring (e.g., when the app closes)
         public void StopMonitoring()
         {
-            // Stop the periodic timer
-            _routeCheckTimer?.Dispose();
+            // Stop the periodic timer, and wait for a check that is already running
+            var stopped = new ManualResetEvent(false);
+            if (_routeCheckTimer?.Dispose(stopped) == true) stopped.WaitOne();
 
             // Unsubscribe from network change events
             NetworkChange.NetworkAddressChanged -= OnNetworkChange;

@@ -43,10 +43,10 @@ namespace ExamDesktopApp.Tests
             Assert.DoesNotContain(rows(), r => r.StartsWith("0.0.0.0 "));
             Assert.Contains(rows(), r => r.StartsWith("127.0.0.1 ") && r.EndsWith(" " + gateway));
 
-            // The periodic check deletes a default route that comes back.
-            File.AppendAllText(table, $"0.0.0.0 0.0.0.0 {gateway}\n");
+            // The periodic check deletes a default route that comes back, and adds the exam server's route again.
+            File.WriteAllText(table, $"0.0.0.0 0.0.0.0 {gateway}\n");
             Assert.True(TestSupport.WaitUntil(() => !rows().Any(r => r.StartsWith("0.0.0.0 "))), "the route check did not delete the default route");
-            Thread.Sleep(1000); // let that check finish (it goes on for each gateway) before restoring
+            Assert.True(TestSupport.WaitUntil(() => rows().Any(r => r.StartsWith("127.0.0.1 ") && r.EndsWith(" " + gateway))), "the route check did not add the exam server's route again");
 
             networkManager.RestoreDefaultGateway();
 
