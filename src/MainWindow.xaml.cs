@@ -261,9 +261,9 @@ namespace ExamDesktopApp
                     {
                         string cookies = await GetCookiesAsync();
                         FileInfo fileInfo = new FileInfo(selectedFile);
-                        string message2 = $"File Name: {fileInfo.Name} | Size: {fileInfo.Length} bytes | Last Modified: {fileInfo.LastWriteTime}";
+                        string fileInfoText = $"File Name: {fileInfo.Name} | Size: {fileInfo.Length} bytes | Last Modified: {fileInfo.LastWriteTime}";
 
-                        formData.txtFileInfo = message2; // Add the 'txtFileInfo' field to formData
+                        formData.txtFileInfo = fileInfoText; // Add the 'txtFileInfo' field to formData
 
                         // Create a multipart/form-data request
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uploadUrl);
