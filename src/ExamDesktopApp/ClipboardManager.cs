@@ -29,8 +29,7 @@ namespace ExamDesktopApp
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            const int WM_CLIPBOARDUPDATE = 0x031D;
-            if (msg == WM_CLIPBOARDUPDATE)
+            if (msg == NativeMethods.WM_CLIPBOARDUPDATE)
             {
                 ClearClipboard();
                 handled = true;
